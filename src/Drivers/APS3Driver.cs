@@ -767,10 +767,9 @@ namespace APSCommon.Drivers
                     throw new Exception("device version not initialized, try to rein");
                 }
                 byte fpgaVer = _deviceFpgaVersion[0];
-                // The range check compares by the numeric values of the Inex19 and Inex12 members.
-                // Connectors in that range count as present only when the top bit of the first
+                // Connectors Ex12 to Ex19 count as present only when the top bit of the first
                 // cached version byte is set.
-                if (((int)connector >= (int)APSConnector.Inex19) && ((int)connector <= (int)APSConnector.Inex12))
+                if (((int)connector >= (int)APSConnector.Ex12) && ((int)connector <= (int)APSConnector.Ex19))
                 {
                     if ((fpgaVer & 0x80) != 0)
                         return true;
@@ -1163,7 +1162,7 @@ namespace APSCommon.Drivers
                 
                 MeState meState;
 
-                if ((_platformSignalMapping.TryGetState(platformsignals, out meState)) && (meState == MeState.Enable))
+                if ((_platformSignalMapping.TryGetState(platformsignals, out meState)) && (meState == MeState.MeOn))
                 {
                     leds = SetBit(leds, (int)Leds.Me);
                 }

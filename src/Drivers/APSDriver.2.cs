@@ -7,8 +7,6 @@ using APSCommon.Utils;
 using APSCommonUtils.Interfaces;
 using PowerDataStructure;
 
-using SSRIPlatformPowerConstants = Intel.SSR.Services.PlatformControl.SSRIPlatformPowerConstants;
-using SSRResetType = Intel.SSR.Services.PlatformControl.ResetType;
 
 
 #pragma warning disable 1591 // missing XML comment for publicly visible type or member

@@ -9,12 +9,9 @@ using System.Management;
 
 using APSCommon.General;
 using APSCommon.Utils;
-using APSCommon.Utils.AspEmulation;
 
 using APSCommonUtils;
-using APSCommonUtils.Components;
 using APSCommonUtils.Interfaces;
-using APSCommonUtils.Logger;
 
 using Intel.SSR.Data.PlatformObject;
 
@@ -23,8 +20,6 @@ using log4net;
 using PowerDataStructure;
 using StateSignalMapping;
 
-using APSRelays = APSCommon.Utils.APS.APSRelays;
-using UartBaudRate = PowerDataStructure.UartBaudRate;
 #endregion
 
 namespace APSCommon.Drivers

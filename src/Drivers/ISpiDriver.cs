@@ -1,6 +1,6 @@
 using System;
 using APSCommon.Utils;
-using APSCommonUtils.SpiUtils;
+using static APSCommonUtils.SpiUtils;
 using APSCommonUtils.Interfaces;
 
 namespace APSCommon.Drivers

@@ -25,6 +25,10 @@ namespace APSCommon.Drivers
         private const byte HOLD_KEY_COMMAND_OPCODE = 4;
         private const byte REALESE_FIRST_KEY_COMMAND_OPCODE = 5;
         private const byte REALESE_SECOND_KEY_COMMAND_OPCODE = 6;
+        /// <summary>
+        /// Reads the lock-key LEDs: bit 0 Num Lock, bit 1 Caps Lock, bit 2 Scroll Lock.
+        /// </summary>
+        private const byte READ_LEDS_COMMAND_OPCODE = 0x86;
 
         #endregion
 
@@ -192,6 +196,40 @@ namespace APSCommon.Drivers
             SendText(text.ToCharArray(), delayBetweenChars);
         }
 
+        /// <summary>
+        /// Releases the keys recorded as held.
+        /// </summary>
+        public void ResetKbe()
+        {
+            ReleaseKeys(_holdenFirstKey, _holdenSecondKey);
+        }
+
+        public bool IsPressed(Keys key)
+        {
+            VerifyKey(key);
+            ApsKbeKeys apsKey;
+            TryParseSystemKeyToApsKeys(key, out apsKey);
+            return apsKey != ApsKbeKeys.NONE && (apsKey == _holdenFirstKey || apsKey == _holdenSecondKey);
+        }
+
+        public Keys[] GetLedState()
+        {
+            byte[] readBuffer;
+            lock (this)
+            {
+                _serviceConnectionMngr.Add(USBCommand.CreateCommand(_deviceID, APSCommandType.Data, USBOptions.ReadEP, READ_LEDS_COMMAND_OPCODE, null));
+                _serviceConnectionMngr.ExecuteAllCommands(out readBuffer);
+            }
+            var ledState = new List<Keys>();
+            if ((readBuffer[0] & 1) != 0)
+                ledState.Add(Keys.NumLock);
+            if ((readBuffer[0] & 2) != 0)
+                ledState.Add(Keys.CapsLock);
+            if ((readBuffer[0] & 4) != 0)
+                ledState.Add(Keys.Scroll);
+            return ledState.ToArray();
+        }
+
         #endregion
 
         #region Methods
@@ -319,7 +357,7 @@ namespace APSCommon.Drivers
         {
             return new Dictionary<char, ApsKbeKeys>
             {
-                {'`', ApsKbeKeys.BackTick},
+                {'`', ApsKbeKeys.Oemtilde},
                 {'1', ApsKbeKeys.D1},
                 {'2', ApsKbeKeys.D2},
                 {'3', ApsKbeKeys.D3},
@@ -330,18 +368,18 @@ namespace APSCommon.Drivers
                 {'8', ApsKbeKeys.D8},
                 {'9', ApsKbeKeys.D9},
                 {'0', ApsKbeKeys.D0},
-                {'-', ApsKbeKeys.HyphenMinus},
-                {'=', ApsKbeKeys.Equality},
-                {'[', ApsKbeKeys.LeftBracket},
-                {']', ApsKbeKeys.RightBracket},
-                {';', ApsKbeKeys.SemiColon_Colon},
-                {'\'', ApsKbeKeys.SingleQuotation_DoubleQuotation},
-                {'\\', ApsKbeKeys.OemBackSlash},
+                {'-', ApsKbeKeys.OemMinus},
+                {'=', ApsKbeKeys.Oemplus},
+                {'[', ApsKbeKeys.OemOpenBrackets},
+                {']', ApsKbeKeys.OemCloseBrackets},
+                {';', ApsKbeKeys.OemSemicolon},
+                {'\'', ApsKbeKeys.OemQuotes},
+                {'\\', ApsKbeKeys.OemPipe},
                 {',', ApsKbeKeys.COMMA_LEFT_ANGLE_BRACKET},
                 {'.', ApsKbeKeys.DOT_RIGHT_ANGLE_BRACKET},
                 {'/', ApsKbeKeys.SLASH_QUESTION},
-                {' ', ApsKbeKeys.SPACE},
-                {'\n', ApsKbeKeys.ENTER}
+                {' ', ApsKbeKeys.Space},
+                {'\n', ApsKbeKeys.Return}
             };
         }
 
@@ -349,7 +387,7 @@ namespace APSCommon.Drivers
         {
             return new Dictionary<char, ApsKbeKeys>
             {
-                {'~', ApsKbeKeys.BackTick},
+                {'~', ApsKbeKeys.Oemtilde},
                 {'!', ApsKbeKeys.D1},
                 {'@', ApsKbeKeys.D2},
                 {'#', ApsKbeKeys.D3},
@@ -360,13 +398,13 @@ namespace APSCommon.Drivers
                 {'*', ApsKbeKeys.D8},
                 {'(', ApsKbeKeys.D9},
                 {')', ApsKbeKeys.D0},
-                {'_', ApsKbeKeys.HyphenMinus},
-                {'+', ApsKbeKeys.Equality},
-                {'{', ApsKbeKeys.LeftBracket},
-                {'}', ApsKbeKeys.RightBracket},
-                {':', ApsKbeKeys.SemiColon_Colon},
-                {'"', ApsKbeKeys.SingleQuotation_DoubleQuotation},
-                {'|', ApsKbeKeys.OemBackSlash},
+                {'_', ApsKbeKeys.OemMinus},
+                {'+', ApsKbeKeys.Oemplus},
+                {'{', ApsKbeKeys.OemOpenBrackets},
+                {'}', ApsKbeKeys.OemCloseBrackets},
+                {':', ApsKbeKeys.OemSemicolon},
+                {'"', ApsKbeKeys.OemQuotes},
+                {'|', ApsKbeKeys.OemPipe},
                 {'<', ApsKbeKeys.COMMA_LEFT_ANGLE_BRACKET},
                 {'>', ApsKbeKeys.DOT_RIGHT_ANGLE_BRACKET},
                 {'?', ApsKbeKeys.SLASH_QUESTION},

@@ -139,10 +139,8 @@ namespace APSCommon.Drivers
             Version fpgaVersion = new Version(GetCodeVersion());
             Version opcode0038Version = new Version(OPCODE_BRANCH_VERSION);
 
-            // Only Minor and Build are compared, so Major never takes part. With the branch at
-            // 0.0.39, a device reporting 0.0.40 or 0.1.0 gets the changed opcode, while 0.0.39
-            // itself and 1.0.5 keep the plain one.
-            bool useOpcode0038 = fpgaVersion.Minor > opcode0038Version.Minor || (fpgaVersion.Minor == opcode0038Version.Minor && fpgaVersion.Build > opcode0038Version.Build);
+            // Version 0.0.39 and every later version get the changed opcode.
+            bool useOpcode0038 = fpgaVersion >= opcode0038Version;
 
             if (useOpcode0038)
             {

@@ -375,8 +375,7 @@ namespace APSCommon.Drivers
 
         /// <summary>
         /// Works on one chip only. The requested read length goes as the argument after the flash
-        /// id. The out result replaces the local readBytes, so the caller's array does not receive
-        /// the data.
+        /// id. The bytes read are copied into readBytes.
         /// </summary>
         public  void WriteReadBytes(byte[] writeBytes, byte[] readBytes, SpiUtils.FlashChip chipSelect)
         {
@@ -395,7 +394,9 @@ namespace APSCommon.Drivers
                 writeBytes = new byte[0];
             }
             
-            ExecuteSpiCommand(SPIOptions.SPI_WRITE_READ_BYTES, null, chipSelect, writeBytes, new uint[] { (uint)readBytes.Length }, out readBytes);
+            byte[] result;
+            ExecuteSpiCommand(SPIOptions.SPI_WRITE_READ_BYTES, null, chipSelect, writeBytes, new uint[] { (uint)readBytes.Length }, out result);
+            Array.Copy(result, readBytes, Math.Min(result.Length, readBytes.Length));
         }
 
         /// <summary>

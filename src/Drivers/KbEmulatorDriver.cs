@@ -182,12 +182,11 @@ namespace APSCommon.Drivers
                     break;
             }
 
-            // Walks back through the pairs using post-decrement in left-to-right order. It stops
-            // once keyIndex reaches 0, so a combination of three or fewer keys releases nothing
-            // here.
+            // Walks back through the held pairs, last pair first. It stops once keyIndex reaches
+            // 0, so a combination of three or fewer keys releases nothing here.
             while (keyIndex > 0)
             {
-                ReleaseKeys(ApsKeys[keyIndex--], ApsKeys[keyIndex--]);
+                ReleaseKeys(ApsKeys[--keyIndex], ApsKeys[--keyIndex]);
             }
         }
 

@@ -25,8 +25,7 @@ namespace APSCommon.Utils
         private const string TCP_IP_SERVICE = "net.tcp://localhost:";
 
         /// <summary>
-        /// The address is static and mutable, and the static constructor reads it once into Ep, so
-        /// changing it later has no effect on connections.
+        /// The address is static and mutable; each new connection reads it.
         /// </summary>
         private static string SERVICE_ADDRESS = NAMED_PIPE_SERVICE + SERVICE_NAME_ADDRESS;
         
@@ -38,7 +37,6 @@ namespace APSCommon.Utils
         private static DuplexChannelFactory<IFTCWrappersFacade> _channelFactory;
 
         private static readonly NetNamedPipeBinding NamedPipeBinding;
-        private static readonly EndpointAddress Ep;
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(ServiceConnectionMngr));
         private static readonly Mutex Mutex;
 
@@ -46,7 +44,6 @@ namespace APSCommon.Utils
         {
             Mutex = new Mutex();
             NamedPipeBinding = new NetNamedPipeBinding();
-            Ep = new EndpointAddress(ServiceAddress);
         }
 
         /// <summary>
@@ -136,6 +133,7 @@ namespace APSCommon.Utils
             retByte = null;
             uint maxRetries = 0;
             var isClosed = false;
+            var commands = new List<APSCommand>(this);
             // At most two attempts; a second attempt only happens after a connection failure
             // followed by a successful restart.
             while (maxRetries < 2) // Try to connect, if connection cannot be made, try again = once.
@@ -160,7 +158,7 @@ namespace APSCommon.Utils
                     try
                     {
                         var resultInfo = string.Empty;
-                        var res = yourService.ExecuteCommand(this, out retByte, ref resultInfo);
+                        var res = yourService.ExecuteCommand(commands, out retByte, ref resultInfo);
                         if (res != ServiceCommandStatus.SERVICE_SUCCESS)
                         {
                             Logger.Error("Error :" + res + " " + resultInfo);
@@ -189,8 +187,8 @@ namespace APSCommon.Utils
                     }
                     finally
                     {
-                        // Commands are cleared after every attempt, so a retry after a restart
-                        // sends an empty command list.
+                        // The commands were copied before the first attempt, so a retry sends
+                        // them again.
                         Clear(); // Clear commands
                         try
                         {
@@ -216,7 +214,7 @@ namespace APSCommon.Utils
             {
                 // Each call replaces the shared factory, and the callback object is a new empty
                 // manager, not the caller.
-                _channelFactory = new DuplexChannelFactory<IFTCWrappersFacade>(new ServiceConnectionMngr(), NamedPipeBinding, Ep);
+                _channelFactory = new DuplexChannelFactory<IFTCWrappersFacade>(new ServiceConnectionMngr(), NamedPipeBinding, new EndpointAddress(ServiceAddress));
                 yourService = _channelFactory.CreateChannel();
                 // CreateChannel opens the factory, so the factory is Opened when it succeeds.
                 if (_channelFactory.State == CommunicationState.Opened) 

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using APSCommon.Drivers;
 using APSCommon.General;
@@ -89,6 +91,33 @@ namespace APSCommon.Tests
             Assert.Throws<ArgumentException>(() => spi.Batch(FlashChip.allChips, existing, existing, existing));
             Assert.Throws<ArgumentException>(() => spi.Dump(FlashChip.Chip2));
             Assert.Throws<Exception>(() => spi.WriteReadBytes(new byte[1], new byte[1], FlashChip.allChips));
+        }
+
+        [Fact]
+        public void SpiSplitsABareImageNameBesideItAndCleansUpWhenAChipFails()
+        {
+            var spi = _driver.GetSpiDriver();
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var current = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(folder);
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                File.WriteAllBytes("image.bin", new byte[4]);
+                // The first chip command fails at the service.
+                Assert.ThrowsAny<Exception>(() => spi.Burn(FlashChip.allChips, "image.bin"));
+                Assert.Equal(new[] { "image.bin" }, Directory.GetFiles(folder).Select(Path.GetFileName));
+                // A folder where the second part goes makes the split fail, and the image is closed.
+                Directory.CreateDirectory("imagetemp1.bin");
+                var exception = Assert.Throws<Exception>(() => spi.Verify(FlashChip.allChips, "image.bin"));
+                Assert.Equal("Faild in split files", exception.Message);
+                File.WriteAllBytes("image.bin", new byte[4]);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace APSCommon.Tests
             var fullName = ConfigurationUtils.GetFileFullName(configuration, new APS3Driver());
             Assert.True(Path.IsPathRooted(fullName));
             Assert.EndsWith("Me8 Desktop APS3.xml", fullName);
+            Assert.Equal(@"Lists\image.bin", "Lists/image.bin".Replace("/", APSConfiguration.FILE_SEPARATOR));
 
             PlatformVersion version;
             string driverName;

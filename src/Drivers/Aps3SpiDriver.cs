@@ -81,15 +81,22 @@ namespace APSCommon.Drivers
                 {
                     continue;
                 }
-                ExecuteSpiCommand(option, tempFilesName[chipNum], chip);
+                try
+                {
+                    ExecuteSpiCommand(option, tempFilesName[chipNum], chip);
+                }
+                catch
+                {
+                    DeleteSplitFiles(imageFileName, tempFilesName);
+                    throw;
+                }
             }
             PostSpiOperationHandleFiles(imageFileName, tempFilesName);
         }
 
         /// <summary>
         /// Runs the command on each chip in turn and stops at the first chip whose result byte is
-        /// not TRUE_VALUE. On that early return, the temporary split files are not cleaned up by
-        /// the post step.
+        /// not TRUE_VALUE. The temporary split files are cleaned up on that early return too.
         /// </summary>
         private bool ExecuteSpiCommandToWholeChipReturnBool(SPIOptions option, string[] imageFileName)
         {
@@ -104,12 +111,21 @@ namespace APSCommon.Drivers
                     continue;
                 }
                 byte[] result;
-                ExecuteSpiCommand(option, tempFilesName[chipNum], chip, null, null, out result);
+                try
+                {
+                    ExecuteSpiCommand(option, tempFilesName[chipNum], chip, null, null, out result);
+                }
+                catch
+                {
+                    DeleteSplitFiles(imageFileName, tempFilesName);
+                    throw;
+                }
                 // The service answers with a flag in the first byte. Only the value 1 counts as
                 // success.
                 var singleResult = result[0] == TRUE_VALUE ? true : false;
                 if (singleResult == false)
                 {
+                    PostSpiOperationHandleFiles(imageFileName, tempFilesName);
                     return false;
                 }
             }
@@ -182,8 +198,8 @@ namespace APSCommon.Drivers
             var extention = Path.GetExtension(givenFilesName[0]);
             var fileStemName = Path.GetFileNameWithoutExtension(givenFilesName[0]);
             for (int i = 0; i < tempFilesName.Length; i++)
-                tempFilesName[i] = String.Format(@"{0}\{1}temp{2}{3}", 
-                    Path.GetDirectoryName(givenFilesName[0]),fileStemName, i, extention);
+                tempFilesName[i] = Path.Combine(Path.GetDirectoryName(givenFilesName[0]),
+                    String.Format("{0}temp{1}{2}", fileStemName, i, extention));
             // For a dump the single file does not exist yet, so only the names are prepared. For
             // burn and verify, the file is split into equal parts.
             if (! File.Exists(givenFilesName[0]))
@@ -211,6 +227,20 @@ namespace APSCommon.Drivers
         }
 
         /// <summary>
+        /// Deletes the files split from a single given file, without joining them, when a chip
+        /// command fails.
+        /// </summary>
+        private static void DeleteSplitFiles(string[] givenFilesName, string[] tempFilesName)
+        {
+            if (givenFilesName == null || givenFilesName.Length == 0 || givenFilesName.Length == tempFilesName.Length)
+                return;
+            foreach (var file in tempFilesName)
+            {
+                File.Delete(file);
+            }
+        }
+
+        /// <summary>
         /// Writes equal consecutive slices of the source, one to each target. Integer division
         /// drops any remainder, so a 10-byte file split across 3 chips writes three 3-byte parts
         /// and loses the last byte.
@@ -219,20 +249,21 @@ namespace APSCommon.Drivers
         {
             try
             {
-                var sourceFileStream = File.OpenRead(sourceFileName);
-                var buffer = new byte[sourceFileStream.Length / targetFilesName.Length];
-                foreach (var targetFileName in targetFilesName)
+                using (var sourceFileStream = File.OpenRead(sourceFileName))
                 {
-                    var targetFileStream = File.OpenWrite(targetFileName);
-                    targetFileStream.Position = 0;
-                    targetFileStream.SetLength(0);
+                    var buffer = new byte[sourceFileStream.Length / targetFilesName.Length];
+                    foreach (var targetFileName in targetFilesName)
+                    {
+                        using (var targetFileStream = File.OpenWrite(targetFileName))
+                        {
+                            targetFileStream.Position = 0;
+                            targetFileStream.SetLength(0);
 
-                    sourceFileStream.Read(buffer, 0, buffer.Length);
-                    targetFileStream.Write(buffer, 0, buffer.Length);
-
-                    targetFileStream.Close();
+                            sourceFileStream.Read(buffer, 0, buffer.Length);
+                            targetFileStream.Write(buffer, 0, buffer.Length);
+                        }
+                    }
                 }
-                sourceFileStream.Close();
             }
             catch (Exception ex)
             {
@@ -248,15 +279,16 @@ namespace APSCommon.Drivers
         {
             try
             {
-                var targetStream = File.OpenWrite(targetFilesName);
-                foreach (var sourceFileName in sourceFilesName)
+                using (var targetStream = File.OpenWrite(targetFilesName))
                 {
-                    var sourceStream = File.OpenRead(sourceFileName);
-                    sourceStream.CopyTo(targetStream);
-                    sourceStream.Close();
-
+                    foreach (var sourceFileName in sourceFilesName)
+                    {
+                        using (var sourceStream = File.OpenRead(sourceFileName))
+                        {
+                            sourceStream.CopyTo(targetStream);
+                        }
+                    }
                 }
-                targetStream.Close();
             }
             catch (Exception ex)
             {

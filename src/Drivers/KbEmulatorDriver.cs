@@ -147,15 +147,16 @@ namespace APSCommon.Drivers
 
             // Works out how many keys are held in pairs before the last one to three are sent. For
             // 5 keys, 4 - 4%3 = 3, and the loop holds keys 0-1 and then 2-3, leaving keyIndex at 4
-            // and one key for the switch. For 1 to 3 keys, the result is 0 and no pair loop runs.
-            // For an empty array, -1 - (-1 % 3) = 0 and the switch matches nothing, so no command
-            // is sent.
+            // and one key for the switch. A pair is held only when both its keys come before that
+            // count, so for 4 keys only keys 0-1 are held and two keys are left for the switch.
+            // For 1 to 3 keys, the result is 0 and no pair loop runs. For an empty array,
+            // -1 - (-1 % 3) = 0 and the switch matches nothing, so no command is sent.
             var less32Shift = keys.Length - 1;
             less32Shift -= less32Shift%3;
 
             var keyIndex = 0;
 
-            while (keyIndex < less32Shift)
+            while (keyIndex + 1 < less32Shift)
             {
                 // C# evaluates arguments left to right, so the first key is ApsKeys[keyIndex] and
                 // the second is the next one. Each pass moves keyIndex on by two.

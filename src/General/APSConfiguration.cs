@@ -71,7 +71,7 @@ namespace APSCommon.General
         /// File Separator used for Unix-Windows path compatibility 
         /// (ListFile contains Unix format, Intel?SSR.Services works only with Windows formatted paths)  
         /// </summary>
-        public const string FILE_SEPARATOR = " ";
+        public const string FILE_SEPARATOR = @"\";
 
         /// <summary>
         /// Default PlatformType

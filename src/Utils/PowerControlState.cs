@@ -90,7 +90,9 @@ namespace APSCommon.Utils
             catch
             {
                 // Every failure, including a bad configuration file, is reported as the device not
-                // being installed and the original exception is discarded.
+                // being installed and the original exception is discarded. The interfaces already
+                // opened are closed, so a retry opens them afresh.
+                CloseInterface();
                 throw new TTK2NotInstalledException();
             }
         }
@@ -318,16 +320,13 @@ namespace APSCommon.Utils
         /// </summary>
         public void CloseInterface()
         {
-            // After a partial initialization nothing is closed, because IsInitialized needs all
-            // three interfaces.
-            if (!IsInitialized())
-            {
-                return;
-            }
-
-            GPIOPlatformControlInterfaceControl.CloseInterface(_platformControl);
-            PowerControlInterfaceControl.CloseInterface(_powerControl);
-            _sysStatePort.Close();
+            // After a partial initialization only the interfaces that were opened are closed.
+            if (_platformControl != null)
+                GPIOPlatformControlInterfaceControl.CloseInterface(_platformControl);
+            if (_powerControl != null)
+                PowerControlInterfaceControl.CloseInterface(_powerControl);
+            if (_sysStatePort != null)
+                _sysStatePort.Close();
             _sysStatePort = null;
             _platformControl = null;
             _powerControl = null;

@@ -177,9 +177,9 @@ namespace APSCommon.Utils
                     }
                     catch (Exception e)
                     {
-                        if (RestartService() != ServiceControllerStatus.Running)
+                        if (maxRetries == 2 || RestartService() != ServiceControllerStatus.Running)
                         {
-                            //if trying to restart the service fails
+                            //if this was the last attempt, or trying to restart the service fails
                             Logger.Error("Failed to connect to Intel(R) APS Service.", e);
                             throw new Exception("Failed to connect to Intel(R) APS Service.", e);
                         }

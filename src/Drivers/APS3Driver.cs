@@ -280,7 +280,7 @@ namespace APSCommon.Drivers
                 _logger.Error("Can't create USB Set Name command - convert device name");
                 throw new Exception("Can't create USB Set Name command - convert device name");
             }
-            connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+            connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
             connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteDeviceName, (byte)0, data));
             connectionManager.ExecuteAllCommands(out data);
         }
@@ -294,7 +294,7 @@ namespace APSCommon.Drivers
             lock (_lock)
             {
                 var connectionManager = new ServiceConnectionMngr();
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.ReadDeviceName, 0x00, null));
                 byte[] readBuffer;
                 connectionManager.ExecuteAllCommands(out readBuffer);
@@ -335,7 +335,7 @@ namespace APSCommon.Drivers
                     throw new ArgumentException("LEDData must be less then 1023.");
                 }
 
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, WRITE_LEDS_COMMAND_OPCODE, BitConverter.GetBytes(ledData))); 
                 byte[] readBuffer;
                 connectionManager.ExecuteAllCommands(out readBuffer);
@@ -357,7 +357,7 @@ namespace APSCommon.Drivers
                 var connectionManager = new ServiceConnectionMngr();
                 var signalArray = new byte[4];
 
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.ReadEP, READ_SIGNALS_COMMAND_OPCODE, null));
                 connectionManager.ExecuteAllCommands(out signalArray);
                 return new BitArray(signalArray);
@@ -444,7 +444,7 @@ namespace APSCommon.Drivers
                 var connectionManager = new ServiceConnectionMngr();
                 SetRelayOutBits(RelayOutBits.Pwr);
 
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(delayInMs + 60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(delayInMs + Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
                 connectionManager.Add(new DelayCommand { APSId = _deviceId, CommandType = APSCommandType.Delay, MsDelay = delayInMs });
                 // Clearing the bit after the first write has been queued does not change that
@@ -488,7 +488,7 @@ namespace APSCommon.Drivers
                 var connectionManager = new ServiceConnectionMngr();
                 SetRelayOutBits(RelayOutBits.Rst);
 
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(delayInMs + 60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(delayInMs + Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
                 connectionManager.Add(DelayCommand.CreateCommand(_deviceId, APSCommandType.Delay, delayInMs));
                 ClearRelayOutBits(RelayOutBits.Rst);
@@ -552,7 +552,7 @@ namespace APSCommon.Drivers
                                                                     source));
                 }
 
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
                 connectionManager.ExecuteAllCommands(out readBuffer);
             }
@@ -672,7 +672,7 @@ namespace APSCommon.Drivers
                 connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(delayAfterG3BeforeClosingJumper +
                                                                                 delayAfterConnectingPwr +
                                                                                 delayAfterDisconnectingPwr +
-                                                                                delayAfterOpeningJumper + 60000);
+                                                                                delayAfterOpeningJumper + Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
 
                 NoPower();
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
@@ -685,7 +685,7 @@ namespace APSCommon.Drivers
                 SetRelayOutBits(cmosBit);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
 
-                connectionManager.Add(DelayCommand.CreateCommand(_deviceId, APSCommandType.Delay, 1000));
+                connectionManager.Add(DelayCommand.CreateCommand(_deviceId, APSCommandType.Delay, Constants.ONE_SECOND_DELAY));
                 AcOnly();
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
 
@@ -714,8 +714,8 @@ namespace APSCommon.Drivers
             {
                 // The middle and final waits are fixed at 8000 ms and 2000 ms. Only the two G3
                 // waits come from the configuration.
-                ClearCmos(_configuration.ClearCmosDelayAfterFirstG3, 8000, _configuration.ClearCmosDelayAfterSecondG3,
-                          2000);
+                ClearCmos(_configuration.ClearCmosDelayAfterFirstG3, Constants.CLEAR_CMOS_DELAY_AFTER_CONNECTING_POWER, _configuration.ClearCmosDelayAfterSecondG3,
+                          Constants.CLEAR_CMOS_DELAY_AFTER_OPENNING_JUMPER);
             }
         }
 
@@ -730,7 +730,7 @@ namespace APSCommon.Drivers
                 RelayOutBits connectorBit = SetConnectorBit(connector);
 
                 SetRelayOutBits(connectorBit);
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
                 connectionManager.ExecuteAllCommands(out readBuffer);
             }
@@ -747,7 +747,7 @@ namespace APSCommon.Drivers
                 RelayOutBits connectorBit = SetConnectorBit(connector);
 
                 ClearRelayOutBits(connectorBit);
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, _writeRelayCommandOpCode, BitConverter.GetBytes(_relayOut)));
                 connectionManager.ExecuteAllCommands(out readBuffer);
             }
@@ -1048,7 +1048,7 @@ namespace APSCommon.Drivers
                 }
                 try
                 {
-                    connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                    connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                     connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.WriteEP, opcode, dataBits));
 
                     connectionManager.ExecuteAllCommands(out readBuffer);
@@ -1067,7 +1067,7 @@ namespace APSCommon.Drivers
             {
                 var connectionManager = new ServiceConnectionMngr();
 
-                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(60000);
+                connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.ReadEP, command, null));
                 connectionManager.ExecuteAllCommands(out readBuffer);
             }

@@ -28,13 +28,13 @@ namespace APSCommon.General
             PlatformVersion = PlatformVersion.Me9;
             // Every default must pass IsValidDelay, between 50 and 360000 ms, or the setter would
             // throw.
-            ShortPowerHoldTime = 500;
-            ShortResetHoldTime = 500;
-            UnconditionalPowerHoldTime = 7000;
+            ShortPowerHoldTime = Constants.DEFAULT_PWR_RST_BUTTON_HOLD_TIME;
+            ShortResetHoldTime = Constants.DEFAULT_PWR_RST_BUTTON_HOLD_TIME;
+            UnconditionalPowerHoldTime = Constants.DEFAULT_UPWRD_BUTTON_HOLD_TIME;
             PlatformType = PlatformType.Desktop;
-            ClearCmosDelayAfterFirstG3 = 10000;
-            ClearCmosDelayAfterSecondG3 = 10000;
-            PlatformMappingTableDirectoryPath = @".\Configuration\PlatformMappings\";
+            ClearCmosDelayAfterFirstG3 = Constants.CLEAR_CMOS_DELAY_AFTER_FIRST_G3;
+            ClearCmosDelayAfterSecondG3 = Constants.CLEAR_CMOS_DELAY_AFTER_SECOND_G3;
+            PlatformMappingTableDirectoryPath = Constants.PLATFORM_MAPPING_TABLE_DIRECTORY_PATH_DEFAULT;
         }
 
         public APSConfiguration(IEnumerable<Parameter> parameters):this()
@@ -297,7 +297,7 @@ namespace APSCommon.General
         public static bool IsValidDelay(int delay)
         {
             // Both ends are inclusive, so 50 and 360000 ms are allowed.
-            return (delay >= 50 && delay <= 360000);
+            return (delay >= Constants.MINIMUM_DELAY && delay <= Constants.MAXIMUM_DELAY);
         }
 
         public static bool IsValidDelay(string delay)
@@ -314,7 +314,7 @@ namespace APSCommon.General
         {
             if (!IsValidDelay(delay))
             {
-                throw new APSException(string.Format("The delay of {0} millisecond, is invalid. The delay must be more than {1} and less than {2}", delay, 50, 360000));
+                throw new APSException(string.Format("The delay of {0} millisecond, is invalid. The delay must be more than {1} and less than {2}", delay, Constants.MINIMUM_DELAY, Constants.MAXIMUM_DELAY));
             }
         }
 

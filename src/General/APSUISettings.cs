@@ -107,8 +107,8 @@ namespace APSCommon.General
             DeviceFullName = string.Empty;
             DeviceConnected = false;
             // Both clear-CMOS waits default to 10000 ms, matching the constants in Constants.
-            ClearCmosDelayAfterFirstG3 = 10000;
-            ClearCmosDelayAfterSecondG3 = 10000;
+            ClearCmosDelayAfterFirstG3 = Constants.CLEAR_CMOS_DELAY_AFTER_FIRST_G3;
+            ClearCmosDelayAfterSecondG3 = Constants.CLEAR_CMOS_DELAY_AFTER_SECOND_G3;
         }
 
         public string GetClearCmosMessage()

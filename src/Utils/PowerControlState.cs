@@ -303,7 +303,7 @@ namespace APSCommon.Utils
                     throw new FeatureNotInitializedException(" failed to initialize because of cross feature issue");
                 }
                 // With the defaults this is 1000 + 10000 + 10000 = 21000 ms.
-                var holdTime = 1000 + delayAfterConnectingPwr + delayAfterDisconnectingPwr;
+                var holdTime = Constants.ONE_SECOND_DELAY + delayAfterConnectingPwr + delayAfterDisconnectingPwr;
 
                 _platformControl.ClearCMOS(holdTime);
             }

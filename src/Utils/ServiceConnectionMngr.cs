@@ -5,6 +5,7 @@ using System.ServiceProcess;
 using System.Collections.Generic;
 using System.Threading;
 using log4net;
+using APSCommon.General;
 using APSCommonUtils;
 using APSCommonUtils.Interfaces;
 
@@ -65,7 +66,7 @@ namespace APSCommon.Utils
                         if (scService.Status != ServiceControllerStatus.Running)
                         {
                             Logger.DebugFormat("{0} status is {1}", SERVICE_NAME, scService.Status.ToString());
-                            var timeout = TimeSpan.FromMilliseconds(1000); // wait for service to start, but no longer than a second
+                            var timeout = TimeSpan.FromMilliseconds(Constants.ONE_SECOND_DELAY); // wait for service to start, but no longer than a second
                             scService.Start();
                             // WaitForStatus throws System.ServiceProcess.TimeoutException after
                             // one second; the finally block still reads the real status.

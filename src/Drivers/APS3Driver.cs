@@ -60,15 +60,15 @@ namespace APSCommon.Drivers
 
         // Due to FW change that causes A0 and A1 bits to be shitched for WriteRelays command in 0.0.39 (and upwards) opcode must be changed from 0 to 8.
         private const string OPCODE_BRANCH_VERSION = "0.0.39";
-        private const byte WRITE_RELAYS_COMMAND_OPCODE = (byte)0;
-        private const byte WRITE_LEDS_COMMAND_OPCODE = (byte)1;
-        private const byte USB_SWITCH_COMMAND_OPCODE = (byte)2;
-        private const byte READ_RELAY_COMMAND_OPCODE = (byte)0x80;
-        private const byte READ_SIGNALS_COMMAND_OPCODE = (byte)0x81;
-        private const byte READ_ACTIVE_USB_OUT_COMMAND_OPCODE = (byte)0x82;
-        private const byte READ_MDDD_COMMAND_OPCODE = (byte)0x83;
-        private const byte READ_PORT80_COMMAND_OPCODE = (byte)0x84;
-        private const byte READ_VERSION_COMMAND_OPCODE = (byte)0x85;
+        private const byte WRITE_RELAYS_COMMAND_OPCODE = 0;
+        private const byte WRITE_LEDS_COMMAND_OPCODE = 1;
+        private const byte USB_SWITCH_COMMAND_OPCODE = 2;
+        private const byte READ_RELAY_COMMAND_OPCODE = 0x80;
+        private const byte READ_SIGNALS_COMMAND_OPCODE = 0x81;
+        private const byte READ_ACTIVE_USB_OUT_COMMAND_OPCODE = 0x82;
+        private const byte READ_MDDD_COMMAND_OPCODE = 0x83;
+        private const byte READ_PORT80_COMMAND_OPCODE = 0x84;
+        private const byte READ_VERSION_COMMAND_OPCODE = 0x85;
         private const uint MAX_LED_DATA_VALUE = 0x3FF; //1023 
         private const byte ME_SIGNAL_BIT_INDEX = 4;
         private const string APS3_DRIVER_NAME = "Intel® APS v3";
@@ -355,7 +355,7 @@ namespace APSCommon.Drivers
             lock (_lock)
             {
                 var connectionManager = new ServiceConnectionMngr();
-                var signalArray = new byte[4];
+                byte[] signalArray;
 
                 connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
                 connectionManager.Add(USBCommand.CreateCommand(_deviceId, APSCommandType.Data, USBOptions.ReadEP, READ_SIGNALS_COMMAND_OPCODE, null));
@@ -767,7 +767,7 @@ namespace APSCommon.Drivers
                 byte fpgaVer = _deviceFpgaVersion[0];
                 // Connectors Ex12 to Ex19 count as present only when the top bit of the first
                 // cached version byte is set.
-                if (((int)connector >= (int)APSConnector.Ex12) && ((int)connector <= (int)APSConnector.Ex19))
+                if ((connector >= APSConnector.Ex12) && (connector <= APSConnector.Ex19))
                 {
                     if ((fpgaVer & 0x80) != 0)
                         return true;

@@ -122,8 +122,7 @@ namespace APSCommon.Drivers
                 }
                 // The service answers with a flag in the first byte. Only the value 1 counts as
                 // success.
-                var singleResult = result[0] == TRUE_VALUE ? true : false;
-                if (singleResult == false)
+                if (result[0] != TRUE_VALUE)
                 {
                     PostSpiOperationHandleFiles(imageFileName, tempFilesName);
                     return false;
@@ -339,16 +338,14 @@ namespace APSCommon.Drivers
         {
             if (selectedChip == SpiUtils.FlashChip.allChips)
             {
-                var blankResult = ExecuteSpiCommandToWholeChipReturnBool(SPIOptions.SPI_BLANK_CHECK_CMD, null);
-                return blankResult;
+                return ExecuteSpiCommandToWholeChipReturnBool(SPIOptions.SPI_BLANK_CHECK_CMD, null);
             }
             else
             {
                 byte[] result;
                 ExecuteSpiCommand(SPIOptions.SPI_BLANK_CHECK_CMD, null, selectedChip, null, null, out result);
                 //checkBlank returns a number 
-                var singleResult = result[0] == TRUE_VALUE ? true : false;
-                return singleResult;
+                return result[0] == TRUE_VALUE;
             }
 
         }
@@ -357,15 +354,13 @@ namespace APSCommon.Drivers
             VerifyValidFiles(imageFileName);
             if (selectedChip == SpiUtils.FlashChip.allChips)
             {
-                var verifyResult = ExecuteSpiCommandToWholeChipReturnBool(SPIOptions.SPI_VERIFY_CMD, imageFileName);
-                return verifyResult;
+                return ExecuteSpiCommandToWholeChipReturnBool(SPIOptions.SPI_VERIFY_CMD, imageFileName);
             }
             else
             {
                 byte[] result;
                 ExecuteSpiCommand(SPIOptions.SPI_VERIFY_CMD, imageFileName[0], selectedChip, null, null, out result);
-                var singleResult = result[0] == TRUE_VALUE ? true : false;
-                return singleResult;
+                return result[0] == TRUE_VALUE;
             }
                     
         }

@@ -137,12 +137,12 @@ namespace APSCommon.Drivers
             // {0,0,40}, gives "0.0.40". A reply of one byte, or of more than four, makes the
             // Version constructor throw.
             Version fpgaVersion = new Version(GetCodeVersion());
-            Version opcode0038Version = new Version(OPCODE_BRANCH_VERSION);
+            Version opcodeBranchVersion = new Version(OPCODE_BRANCH_VERSION);
 
             // Version 0.0.39 and every later version get the changed opcode.
-            bool useOpcode0038 = fpgaVersion >= opcode0038Version;
+            bool useChangedOpcode = fpgaVersion >= opcodeBranchVersion;
 
-            if (useOpcode0038)
+            if (useChangedOpcode)
             {
                 // The changed opcode is 0 | 8 = 8. Every relay write afterwards sends whatever is
                 // cached here, so this must run before any relay command.
@@ -727,7 +727,7 @@ namespace APSCommon.Drivers
 
                 var connectionManager = new ServiceConnectionMngr();
                 byte[] readBuffer;
-                RelayOutBits connectorBit = SetConnectorBit(connector);
+                RelayOutBits connectorBit = GetConnectorBit(connector);
 
                 SetRelayOutBits(connectorBit);
                 connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
@@ -744,7 +744,7 @@ namespace APSCommon.Drivers
 
                 var connectionManager = new ServiceConnectionMngr();
                 byte[] readBuffer;
-                RelayOutBits connectorBit = SetConnectorBit(connector);
+                RelayOutBits connectorBit = GetConnectorBit(connector);
 
                 ClearRelayOutBits(connectorBit);
                 connectionManager.ConnectionTimeOut = TimeSpan.FromMilliseconds(Constants.DEFAULT_SERVICE_OPERATION_TIMEOUT);
@@ -951,7 +951,7 @@ namespace APSCommon.Drivers
             }
         }
 
-        private RelayOutBits SetConnectorBit(APSConnector connector)
+        private RelayOutBits GetConnectorBit(APSConnector connector)
         {
             try
             {

@@ -44,7 +44,7 @@ namespace APSCommon.Drivers
 
         #endregion
 
-        #region IKbe3Driver implementation
+        #region IKbeDriver implementation
 
         public KbEmulatorDriver()
         {
@@ -151,12 +151,12 @@ namespace APSCommon.Drivers
             // count, so for 4 keys only keys 0-1 are held and two keys are left for the switch.
             // For 1 to 3 keys, the result is 0 and no pair loop runs. For an empty array,
             // -1 - (-1 % 3) = 0 and the switch matches nothing, so no command is sent.
-            var less32Shift = keys.Length - 1;
-            less32Shift -= less32Shift%3;
+            var pairedKeysLimit = keys.Length - 1;
+            pairedKeysLimit -= pairedKeysLimit%3;
 
             var keyIndex = 0;
 
-            while (keyIndex + 1 < less32Shift)
+            while (keyIndex + 1 < pairedKeysLimit)
             {
                 // C# evaluates arguments left to right, so the first key is ApsKeys[keyIndex] and
                 // the second is the next one. Each pass moves keyIndex on by two.

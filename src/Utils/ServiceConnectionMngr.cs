@@ -28,7 +28,7 @@ namespace APSCommon.Utils
         /// <summary>
         /// The address is static and mutable; each new connection reads it.
         /// </summary>
-        private static string SERVICE_ADDRESS = NAMED_PIPE_SERVICE + SERVICE_NAME_ADDRESS;
+        private static string _serviceAddress = NAMED_PIPE_SERVICE + SERVICE_NAME_ADDRESS;
         
         private const string SERVICE_NAME = "Intel(R) APS Service";
         #endregion
@@ -97,11 +97,11 @@ namespace APSCommon.Utils
         {
             get
             {
-                return SERVICE_ADDRESS;
+                return _serviceAddress;
             }
             set
             {
-                SERVICE_ADDRESS = value;
+                _serviceAddress = value;
             }
         }
 
@@ -132,25 +132,25 @@ namespace APSCommon.Utils
         public void ExecuteAllCommands(out byte[] retByte)
         {
             retByte = null;
-            uint maxRetries = 0;
+            uint attempts = 0;
             var isClosed = false;
             var commands = new List<APSCommand>(this);
             // At most two attempts; a second attempt only happens after a connection failure
             // followed by a successful restart.
-            while (maxRetries < 2) // Try to connect, if connection cannot be made, try again = once.
+            while (attempts < 2) // Try to connect, if connection cannot be made, try again = once.
             {
-                maxRetries++;
+                attempts++;
                 lock (Mutex)
                 {
-                    IFTCWrappersFacade yourService;
+                    IFTCWrappersFacade service;
 
-                    if (!CreateConnection(out yourService))
+                    if (!CreateConnection(out service))
                     {
                         Logger.Error("can't create channel to host service.");
                         throw new Exception("can't create channel to host service.");
                     }
 
-                    if (yourService == null)
+                    if (service == null)
                     {
                         Logger.Error("can't create service connection.");
                         throw new Exception("can't create service connection.");
@@ -159,7 +159,7 @@ namespace APSCommon.Utils
                     try
                     {
                         var resultInfo = string.Empty;
-                        var res = yourService.ExecuteCommand(commands, out retByte, ref resultInfo);
+                        var res = service.ExecuteCommand(commands, out retByte, ref resultInfo);
                         if (res != ServiceCommandStatus.SERVICE_SUCCESS)
                         {
                             Logger.Error("Error :" + res + " " + resultInfo);
@@ -178,7 +178,7 @@ namespace APSCommon.Utils
                     }
                     catch (Exception e)
                     {
-                        if (maxRetries == 2 || RestartService() != ServiceControllerStatus.Running)
+                        if (attempts == 2 || RestartService() != ServiceControllerStatus.Running)
                         {
                             //if this was the last attempt, or trying to restart the service fails
                             Logger.Error("Failed to connect to Intel(R) APS Service.", e);
@@ -209,14 +209,14 @@ namespace APSCommon.Utils
         }
 
 
-        public static bool CreateConnection(out IFTCWrappersFacade yourService)
+        public static bool CreateConnection(out IFTCWrappersFacade service)
         {
             lock (Mutex)
             {
                 // Each call replaces the shared factory, and the callback object is a new empty
                 // manager, not the caller.
                 _channelFactory = new DuplexChannelFactory<IFTCWrappersFacade>(new ServiceConnectionMngr(), NamedPipeBinding, new EndpointAddress(ServiceAddress));
-                yourService = _channelFactory.CreateChannel();
+                service = _channelFactory.CreateChannel();
                 // CreateChannel opens the factory, so the factory is Opened when it succeeds.
                 if (_channelFactory.State == CommunicationState.Opened) 
                     return true;

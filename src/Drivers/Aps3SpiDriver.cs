@@ -140,7 +140,7 @@ namespace APSCommon.Drivers
         /// The service expects the flash id as the first argument, so any caller arguments are
         /// moved one place along. For example, args {4} becomes {flashId, 4}.
         /// </summary>
-        private void ExecuteSpiCommand(SPIOptions option, string imageFileName, SpiUtils.FlashChip flashNummber, byte[] buffer, uint[] args, out byte[] result)
+        private void ExecuteSpiCommand(SPIOptions option, string imageFileName, SpiUtils.FlashChip chipSelect, byte[] buffer, uint[] args, out byte[] result)
         {
             uint[] commandArgs = new uint[args == null ? 1 : args.Length + 1];//convention in which the 1st arg is the flashId
             commandArgs[0] = _flashId;
@@ -156,7 +156,7 @@ namespace APSCommon.Drivers
                     // With no buffer given, a 5-byte buffer is sent.
                     buffer = new byte[5];
                 }
-                _serviceConnectionMngr.Add(SPICommand.CreateCommand(_deviceId, APSCommandType.SPI, option, imageFileName, flashNummber, buffer, commandArgs));
+                _serviceConnectionMngr.Add(SPICommand.CreateCommand(_deviceId, APSCommandType.SPI, option, imageFileName, chipSelect, buffer, commandArgs));
                 // Flash operations can run for a long time, so the timeout is raised to 10 minutes
                 // for this call only. The finally block sets it back to 1 minute even when
                 // execution throws.

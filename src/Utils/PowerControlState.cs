@@ -234,7 +234,7 @@ namespace APSCommon.Utils
         /// <returns>Returns the bit array value from the gpioPort interface</returns>
         public BitArray GetSignalArray(BitArray mask)
         {
-            uint bitArray;
+            uint pins;
             lock (_lock)
             {
                 if (!IsInitialized())
@@ -250,7 +250,7 @@ namespace APSCommon.Utils
                     //call to purge port is here because of APS CR me9 - 233.
                     _sysStatePort.PurgePort();
 
-                    bitArray = _sysStatePort.GPIOGetPins();
+                    pins = _sysStatePort.GPIOGetPins();
                 }
                 finally
                 {
@@ -259,7 +259,7 @@ namespace APSCommon.Utils
             }
             // Four bytes give 32 bits with pin 0 as bit 0; after the mask the result is only as
             // long as the shorter of 32 and the mask length.
-            return new BitArray(BitConverter.GetBytes(bitArray)).SafeAnd(mask);
+            return new BitArray(BitConverter.GetBytes(pins)).SafeAnd(mask);
         }
         
         /// <summary>

@@ -32,7 +32,7 @@ namespace APSCommon.Utils
         /// <exception cref="FeatureNotInitializedException">
         /// This exception is throws if USB Switch fail to initialized.
         /// </exception>
-        void SaintyCheck()
+        void SanityCheck()
         {
             // Initialize runs on every check, so each public operation fetches and purges the port
             // again.
@@ -83,7 +83,7 @@ namespace APSCommon.Utils
 
         public void RedirectToUSB2()
         {
-            SaintyCheck();
+            SanityCheck();
 
             // Skipping the write when Out2 is already active leaves the pin untouched.
             if (GetActiveUSB().Equals(UsbSwitchOut.Out2))
@@ -106,7 +106,7 @@ namespace APSCommon.Utils
 
         public void RedirectToUSB1()
         {
-            SaintyCheck();
+            SanityCheck();
 
             if (GetActiveUSB().Equals(UsbSwitchOut.Out1))
             {
@@ -126,7 +126,7 @@ namespace APSCommon.Utils
 
         public UsbSwitchOut GetActiveUSB()
         {
-            SaintyCheck();
+            SanityCheck();
 
             int mode = -1;
 

@@ -238,15 +238,15 @@ namespace APSCommon.General
                 throw new FileNotFoundException(msg);
             }
 
-            var configFile = new XmlSerializer(typeof(APSSettingsList));
+            var serializer = new XmlSerializer(typeof(APSSettingsList));
 
-            APSSettingsList temp;
+            APSSettingsList settingsList;
 
             using (TextReader readFile = new StreamReader(pathToXmlConfigFile))
             {
                 try
                 {
-                    temp = (APSSettingsList)configFile.Deserialize(readFile);
+                    settingsList = (APSSettingsList)serializer.Deserialize(readFile);
 
                 }
                 catch (Exception e)
@@ -273,10 +273,10 @@ namespace APSCommon.General
             var apsConfiguration = new APSConfiguration();
             // An empty list falls back to defaults; otherwise the last entry with SelectedAPS
             // wins, and if none is selected the first entry is used.
-            if (temp != null && temp.Count > 0)
+            if (settingsList != null && settingsList.Count > 0)
             {
-                apsConfiguration = temp[0];
-                foreach (var apsSetting in temp.Where(apsSetting => apsSetting.SelectedAPS))
+                apsConfiguration = settingsList[0];
+                foreach (var apsSetting in settingsList.Where(apsSetting => apsSetting.SelectedAPS))
                 {
                     apsConfiguration = apsSetting;
                 }

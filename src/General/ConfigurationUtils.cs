@@ -31,12 +31,12 @@ namespace APSCommon.General
 
             // Reuses the sequence if it is already an array, otherwise copies it once so it is
             // walked only once.
-            var cataArr = attributes as DriverAttribute[] ?? attributes.ToArray();
-            if (!cataArr.Any())
+            var driverAttributes = attributes as DriverAttribute[] ?? attributes.ToArray();
+            if (!driverAttributes.Any())
             {
                 return null;
             }
-            return cataArr.First();
+            return driverAttributes.First();
         }
 
         private static string GetDriverName(Type type)
